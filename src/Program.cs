@@ -30,7 +30,7 @@ namespace EFVisitorPull
             int period = 100000;
             int retry = 0;
             string conn = "data source=warehouse-db.example;initial catalog=DataWarehouse;integrated security=True;MultipleActiveResultSets=True;App=EntityFramework";
-            conn = "data source=attribution-db.example;initial catalog=PhoneWebAttribution;user id=<db-user>;password=<db-password>;MultipleActiveResultSets=True;App=EntityFramework";
+            conn = System.Configuration.ConfigurationManager.ConnectionStrings["PhoneWebAttribution"].ConnectionString;
 
             //  main loop - needed to rerun in case of timeouts
             while (retry < 5)
@@ -137,7 +137,7 @@ namespace EFVisitorPull
         public int ID { get; set; }
         public string customerCode { get; set; }
         public string ipAddress { get; set; }
-        public string email { get; set; }
+        public string customerEmail { get; set; }
         public string siteID { get; set; }
 
         /// <summary>
@@ -147,7 +147,7 @@ namespace EFVisitorPull
         public Dictionary<string, string> GetFieldSet()
         {
             Dictionary<string, string> fieldSet = new Dictionary<string, string>();
-            fieldSet["email"] = email;
+            fieldSet["email"] = customerEmail;
             fieldSet["customerCode"] = customerCode;
             return fieldSet;
         }

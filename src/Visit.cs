@@ -27,9 +27,6 @@ namespace EFVisitorPull
         /// Nullable here, while the other entities hold visitor IDs as strings.
         /// </summary>
         public Nullable<int> visitorID { get; set; }
-        /// <summary>
-        /// Read into DBVisit, which has only email, so this column does not fill it.
-        /// </summary>
         public string customerEmail { get; set; }
     }
 }

@@ -79,7 +79,7 @@ def run(db, t, m):
 
 class Session(socketserver.StreamRequestHandler):
     def handle(self):
-        db = sqlite3.connect(':memory:', isolation_level=None, check_same_thread=False)
+        db = sqlite3.connect(':memory:', isolation_level=None)
         db.execute('attach ? as dbo', (DB,))
         db.create_function('serverproperty', 1, lambda name: 3)
         while True:

@@ -47,11 +47,12 @@ def results(c):
         for v, i in zip(r, ints):
             if v is None: b += b'\0' if i else b'\xff\xff'
             elif i: b += struct.pack('<Bi', 4, v)
-            else: b += struct.pack('<H', len(u(str(v)))) + u(str(v))
+            else: v = u(str(v)); b += struct.pack('<H', len(v)) + v
     return b, len(rows)
 
 def run(db, t, m):
     rpc = t == 3
+    end = 0xFE if rpc else 0xFD  # DONEPROC ends an RPC, DONE a batch
     try:
         if t == 0x0E:
             e, q = TRAN[m[0]]
@@ -71,11 +72,11 @@ def run(db, t, m):
             c = db.execute(q, ps)
             b, n = results(c) if c.description else (b'', max(c.rowcount, 0))
             last = k == len(stmts) - 1
-            out += b + done((0xFE if last else 0xFF) if rpc else 0xFD, 0x10 | (not last), n)
-        return out or done(0xFE if rpc else 0xFD, 0)
+            out += b + done(end if last or not rpc else 0xFF, 0x10 | (not last), n)
+        return out or done(end, 0)
     except sqlite3.Error as e:
         msg = str(e)
-        return tok(0xAA, struct.pack('<iBBH', 50000, 1, 16, len(msg)) + u(msg) + bv('sqlserver') + bv('') + bytes(4)) + done(0xFE if rpc else 0xFD, 2)
+        return tok(0xAA, struct.pack('<iBBH', 50000, 1, 16, len(msg)) + u(msg) + bv('sqlserver') + bv('') + bytes(4)) + done(end, 2)
 
 class Session(socketserver.StreamRequestHandler):
     def handle(self):

@@ -80,7 +80,7 @@ namespace EFVisitorPull
                         status.fieldToVisitorSet["customerCode"].Select(i => new customerCode { customerCode1 = i.Key, visitorID = i.Value }).GroupBy(i => i.visitorID).Where(i => i.Count() != 1);
                     var customerCodes = new List<customerCode>();
                     // This runs over the still-empty list, so it is always zero.
-                    var vist = customerCodes.GroupBy(i => i.visitorID).Where(i => i.Count() == 1).Count();
+                    var singleCodeVisitors = customerCodes.GroupBy(i => i.visitorID).Where(i => i.Count() == 1).Count();
                     foreach (var group in exceptions)
                     {
                         // Only codes whose visitor owns more than one customer code are kept.
@@ -104,9 +104,9 @@ namespace EFVisitorPull
                         context.DefaultContainerName = "PhoneWebAttributionEntities";
                         // These options are built but not passed to BulkInsert, so its defaults
                         // apply.
-                        BulkInsertOptions c = new BulkInsertOptions();
-                        c.EnableStreaming = true;
-                        c.BatchSize = 100000;
+                        BulkInsertOptions options = new BulkInsertOptions();
+                        options.EnableStreaming = true;
+                        options.BatchSize = 100000;
                         Console.WriteLine("BULK INSERT STARTED");
                         entity.BulkInsert<customerCode>(customerCodes);
                         entity.SaveChanges();

@@ -60,12 +60,12 @@ namespace EFVisitorPull
                     // Only simpleVisits is used from here on, so the fetched rows are released.
                     visits.Clear();
                     // Builds relation container. We only need the fieldMap by customer code
-                    VisitorRelationContainer.VisitorRelationContainer status = new VisitorRelationContainer.VisitorRelationContainer(simpleVisits);
+                    VisitorRelationContainer.VisitorRelationContainer relations = new VisitorRelationContainer.VisitorRelationContainer(simpleVisits);
 
                     Console.WriteLine("relations built");
                     // Throws InvalidOperationException if no visits were fetched, before the table
                     // is truncated.
-                    var maxIPs = status.visitorList.Max(i => i.Value.ipAddresses.Count);
+                    var maxIPs = relations.visitorList.Max(i => i.Value.ipAddresses.Count);
                     using (DbContext db = new DbContext(conn))
                     {
                         db.Database.CommandTimeout = 0;
@@ -77,7 +77,7 @@ namespace EFVisitorPull
 
                     //  Select GroupBy are rather expensive 
                     var exceptions =
-                        status.fieldToVisitorSet["customerCode"].Select(i => new customerCode { customerCode1 = i.Key, visitorID = i.Value }).GroupBy(i => i.visitorID).Where(i => i.Count() != 1);
+                        relations.fieldToVisitorSet["customerCode"].Select(i => new customerCode { customerCode1 = i.Key, visitorID = i.Value }).GroupBy(i => i.visitorID).Where(i => i.Count() != 1);
                     var customerCodes = new List<customerCode>();
                     // This runs over the still-empty list, so it is always zero.
                     var singleCodeVisitors = customerCodes.GroupBy(i => i.visitorID).Where(i => i.Count() == 1).Count();
@@ -89,7 +89,7 @@ namespace EFVisitorPull
                     // Rows are inserted in customer code order.
                     customerCodes = customerCodes.OrderBy(i => i.customerCode1).ToList();
                     // memory should be cleared
-                    status.fieldToVisitorSet.Clear();
+                    relations.fieldToVisitorSet.Clear();
                     //  Use BulkInsert
                     using (PhoneWebAttributionEntities entity = new PhoneWebAttributionEntities())
                     {
